@@ -4,6 +4,7 @@
  * installed version and matching Release, and Action derives the offer from these.
  */
 using System;
+using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Windows.Forms;
@@ -23,11 +24,11 @@ sealed class Product
 
 	public bool SoundLibrary
 	{
-		get { return Name == "Belsalix Factory One-Shots"; }
+		get { return Name == "Implosive Factory One-Shots"; }
 	}
 	public bool Daw
 	{
-		get { return Name == "Belsalix DAW"; }
+		get { return Name == "Implosive DAW"; }
 	}
 	public string Bundle
 	{
@@ -87,5 +88,167 @@ sealed class ProductState
 				return "Reinstall";
 			return null;
 		}
+	}
+}
+/*
+ * The Factory One-Shots sound library: a zip whose top level holds the library's files and a
+ * version.txt, extracted into DirectoryPath, whose own version.txt then tells the installed version.
+ */
+static class FactoryLibrary
+{
+	public static readonly string DirectoryPath = Path.Combine( Catalog.Roaming, "Implosive DAW", "Factory One-Shots" );
+	const string VersionFile = "version.txt";
+
+	/// <summary>
+	/// Reads the installed folder or a library zip; null when neither holds a version.
+	/// </summary>
+	public static Version ReadVersion( string path )
+	{
+		string text = null;
+		try
+		{
+			if ( Directory.Exists( path ) )
+			{
+				if ( File.Exists( Path.Combine( path, VersionFile ) ) )
+					text = File.ReadAllText( Path.Combine( path, VersionFile ) );
+			}
+			else if ( File.Exists( path ) )
+				using ( ZipArchive archive = ZipFile.OpenRead( path ) )
+				{
+					ZipArchiveEntry entry = archive.GetEntry( VersionFile );
+					if ( entry != null )
+						using ( var reader = new StreamReader( entry.Open() ) )
+							text = reader.ReadToEnd();
+				}
+		}
+		catch ( InvalidDataException ) { return null; }
+		Version version;
+		return text != null && Version.TryParse( text.Trim(), out version ) ? version : null;
+	}
+
+	/// <summary>
+	/// Extracts into a staging folder first, so a bad archive leaves the installed library as it was.
+	/// </summary>
+	public static void Install( string zip, Action<int> progress )
+	{
+		string staging = DirectoryPath + ".partial", root = Path.GetFullPath( staging ) + Path.DirectorySeparatorChar;
+		if ( Directory.Exists( staging ) )
+			Directory.Delete( staging, true );
+		Directory.CreateDirectory( staging );
+		try
+		{
+			using ( ZipArchive archive = ZipFile.OpenRead( zip ) )
+			{
+				long total = 0, done = 0;
+				foreach ( ZipArchiveEntry entry in archive.Entries )
+					total += entry.Length;
+				foreach ( ZipArchiveEntry entry in archive.Entries )
+				{
+					string destination = Path.GetFullPath( Path.Combine( staging, entry.FullName ) );
+					if ( ! destination.StartsWith( root, StringComparison.OrdinalIgnoreCase ) )
+						throw new IOException( "The library archive contains an invalid file path." );
+					if ( entry.Name.Length > 0 )
+					{
+						Directory.CreateDirectory( Path.GetDirectoryName( destination ) );
+						entry.ExtractToFile( destination );
+					}
+					done += entry.Length;
+					if ( progress != null )
+						progress( (int)( done * 100 / Math.Max( 1, total ) ) );
+				}
+			}
+			Remove();
+			Directory.Move( staging, DirectoryPath );
+		}
+		finally
+		{
+			if ( Directory.Exists( staging ) )
+				Directory.Delete( staging, true );
+		}
+	}
+
+	public static void Remove()
+	{
+		if ( Directory.Exists( DirectoryPath ) )
+			Directory.Delete( DirectoryPath, true );
+	}
+}
+/*
+ * The look shared by every window: colours, window defaults, buttons and labels.
+ */
+static class Style
+{
+	public static readonly Color Navy = Color.FromArgb( 10, 24, 36 );
+	public static readonly Color Card = Color.FromArgb( 20, 42, 56 );
+	public static readonly Color Cream = Color.FromArgb( 244, 236, 220 );
+	public static readonly Color Sub = Color.FromArgb( 150, 172, 184 );
+	public static readonly Color Teal = Color.FromArgb( 36, 190, 176 );
+
+	public static void Window( Form form, string title, Size size )
+	{
+		form.Text = title;
+		form.ClientSize = size;
+		form.BackColor = Navy;
+		form.ForeColor = Cream;
+		form.Font = new Font( "Segoe UI", 9.5f );
+		form.StartPosition = FormStartPosition.CenterScreen;
+	}
+	public static Button Button( string text, bool primary )
+	{
+		var button = new Button { Text = text, FlatStyle = FlatStyle.Flat, BackColor = primary ? Teal : Card, ForeColor = primary ? Navy : Cream, UseVisualStyleBackColor = false };
+		button.FlatAppearance.BorderColor = Teal;
+		return button;
+	}
+	public static Label Label( string text, float size, Color color, bool bold )
+	{
+		return new Label { Text = text, Font = new Font( "Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular ), ForeColor = color };
+	}
+}
+/*
+ * The Software Center's main window: one row per ProductState that Catalog.Scan finds in the root.
+ */
+sealed class SoftwareCenter : Form
+{
+	readonly string root;
+	readonly FlowLayoutPanel rows = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding( 8 ) };
+
+	public SoftwareCenter( string root )
+	{
+		this.root = root;
+		Style.Window( this, "Implosive Software Center", new Size( 980, 720 ) );
+		Controls.Add( rows );
+		Rescan();
+	}
+
+	void Rescan()
+	{
+		rows.Controls.Clear();
+		foreach ( ProductState state in Catalog.Scan( root ) )
+		{
+			var row = new Panel { Size = new Size( 920, 76 ), BackColor = Style.Card, Margin = new Padding( 0, 0, 0, 6 ), Tag = state };
+			var name = Style.Label( state.Product.Name, 11, Style.Cream, true );
+			name.SetBounds( 10, 6, 600, 22 );
+			var description = Style.Label( state.Product.Description, 9, Style.Sub, false );
+			description.SetBounds( 10, 28, 600, 40 );
+			var versions = Style.Label( "Installed " + ( state.InstalledVersion == null ? ( state.Installed ? "?" : "-" ) : state.InstalledVersion.ToString() ) + "   Available " + ( state.Release == null || state.Release.Version == null ? "-" : state.Release.Version.ToString() ), 9, Style.Sub, false );
+			versions.SetBounds( 620, 8, 290, 20 );
+			row.Controls.AddRange( new Control[] { name, description, versions } );
+			if ( state.Action != null )
+			{
+				Button action = Style.Button( state.Action, true );
+				action.SetBounds( 620, 36, 100, 30 );
+				row.Controls.Add( action );
+			}
+			rows.Controls.Add( row );
+		}
+	}
+}
+static class Program
+{
+	[STAThread]
+	static void Main( string[] args )
+	{
+		Application.EnableVisualStyles();
+		Application.Run( new SoftwareCenter( args.Length > 0 ? args[0] : Catalog.DefaultRoot ) );
 	}
 }
