@@ -4,9 +4,13 @@
  * installed version and matching Release, and Action derives the offer from these.
  */
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 sealed class Product
@@ -205,19 +209,53 @@ static class Style
 	}
 }
 /*
- * The Software Center's main window: one row per ProductState that Catalog.Scan finds in the root.
+ * The Software Center's main window: the gallery on top, a bar of general actions, one row per
+ * ProductState that Catalog.Scan finds in the root, and a status line. Every action goes through
+ * Run, which does the work off the UI thread, shows its result or error in the status line and
+ * rescans afterwards.
  */
 sealed class SoftwareCenter : Form
 {
 	readonly string root;
+	readonly CatalogMotion gallery = new CatalogMotion( Preview ) { Dock = DockStyle.Top, Height = 260 };
+	readonly FlowLayoutPanel bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 50, Padding = new Padding( 8 ), WrapContents = false };
 	readonly FlowLayoutPanel rows = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding( 8 ) };
+	readonly Label status = Style.Label( "", 11, Style.Sub, false );
+	readonly Button centerUpdate = Style.Button( "", true );
+	Release center;
 
 	public SoftwareCenter( string root )
 	{
 		this.root = root;
-		Style.Window( this, "Implosive Software Center", new Size( 980, 720 ) );
+		Style.Window( this, "Implosive Software Center", new Size( 980, 760 ) );
+		Button refresh = Style.Button( "Refresh", false ), updateAll = Style.Button( "Update all VSTs", true ), forum = Style.Button( "Forum", false );
+		foreach ( Button button in new[] { refresh, updateAll, forum, centerUpdate } )
+		{
+			button.Size = new Size( 180, 32 );
+			bar.Controls.Add( button );
+		}
+		status.Dock = DockStyle.Bottom;
+		status.Height = 32;
+		// The controls added last dock first: status at the bottom, then the gallery and the bar
+		// below it at the top, and the rows fill the rest.
 		Controls.Add( rows );
+		Controls.Add( bar );
+		Controls.Add( gallery );
+		Controls.Add( status );
+		refresh.Click += async delegate { await Run( () => "" ); };
+		updateAll.Click += async delegate { await Run( UpdateAll ); };
+		forum.Click += delegate { new ForumWindow().Show( this ); };
+		centerUpdate.Click += delegate { Catalog.Launch( center.File, "" ); Close(); };
+		Shown += delegate { gallery.Animate( true ); };
+		Resize += delegate { gallery.Animate( Visible && WindowState != FormWindowState.Minimized ); };
 		Rescan();
+	}
+
+	static Image Preview( string name )
+	{
+		// The stream stays open for as long as the image lives, as Image.FromStream requires.
+		Stream stream = typeof( SoftwareCenter ).Assembly.GetManifestResourceStream( "preview." + name + ".png" );
+		return stream == null ? null : Image.FromStream( stream );
 	}
 
 	void Rescan()
@@ -225,7 +263,7 @@ sealed class SoftwareCenter : Form
 		rows.Controls.Clear();
 		foreach ( ProductState state in Catalog.Scan( root ) )
 		{
-			var row = new Panel { Size = new Size( 920, 76 ), BackColor = Style.Card, Margin = new Padding( 0, 0, 0, 6 ), Tag = state };
+			var row = new Panel { Name = state.Product.Name, Size = new Size( 920, 76 ), BackColor = Style.Card, Margin = new Padding( 0, 0, 0, 6 ) };
 			var name = Style.Label( state.Product.Name, 11, Style.Cream, true );
 			name.SetBounds( 10, 6, 600, 22 );
 			var description = Style.Label( state.Product.Description, 9, Style.Sub, false );
@@ -233,14 +271,101 @@ sealed class SoftwareCenter : Form
 			var versions = Style.Label( "Installed " + ( state.InstalledVersion == null ? ( state.Installed ? "?" : "-" ) : state.InstalledVersion.ToString() ) + "   Available " + ( state.Release == null || state.Release.Version == null ? "-" : state.Release.Version.ToString() ), 9, Style.Sub, false );
 			versions.SetBounds( 620, 8, 290, 20 );
 			row.Controls.AddRange( new Control[] { name, description, versions } );
+			ProductState target = state;
 			if ( state.Action != null )
 			{
 				Button action = Style.Button( state.Action, true );
 				action.SetBounds( 620, 36, 100, 30 );
+				action.Click += async delegate { await Run( () => Act( target ) ); };
 				row.Controls.Add( action );
+			}
+			if ( state.Installed && ! state.Product.Daw )
+			{
+				Button remove = Style.Button( "Remove", false );
+				remove.SetBounds( 730, 36, 100, 30 );
+				remove.Click += async delegate
+				{
+					if ( MessageBox.Show( this, "Remove " + target.Product.Name + "?", Text, MessageBoxButtons.OKCancel ) == DialogResult.OK )
+						await Run( () => Remove( target ) );
+				};
+				row.Controls.Add( remove );
 			}
 			rows.Controls.Add( row );
 		}
+		center = Catalog.FindCenterUpdate( root, typeof( SoftwareCenter ).Assembly.GetName().Version );
+		centerUpdate.Visible = center != null;
+		if ( center != null )
+			centerUpdate.Text = "Update center to " + center.Version;
+	}
+
+	async Task Run( Func<string> work )
+	{
+		rows.Enabled = bar.Enabled = false;
+		status.Text = "Working…";
+		try { status.Text = await Task.Run( work ); }
+		catch ( Exception error ) when ( error is IOException || error is InvalidOperationException || error is UnauthorizedAccessException ) { status.Text = error.Message; }
+		finally
+		{
+			rows.Enabled = bar.Enabled = true;
+			Rescan();
+		}
+	}
+
+	string Act( ProductState state )
+	{
+		string name = state.Product.Name;
+		if ( state.Action == "Open" )
+		{
+			Catalog.Launch( state.InstalledPaths[0], "" ).Dispose();
+			return name + " is open.";
+		}
+		if ( state.InstalledPaths.Any( Catalog.IsShared ) )
+			return Elevated( "Install", state );
+		string before = Catalog.VstInstallStamp( state.Product );
+		using ( Process installer = Catalog.Install( state, percent => BeginInvoke( (Action)( () => status.Text = "Installing " + name + "… " + percent + "%" ) ) ) )
+		{
+			if ( installer == null )
+				return name + " is installed.";
+			installer.WaitForExit();
+		}
+		return Catalog.VstInstallCompleted( state, before ) ? name + " is installed." : "The " + name + " installer closed without installing it.";
+	}
+
+	string Remove( ProductState state )
+	{
+		if ( state.InstalledPaths.Any( Catalog.IsShared ) )
+			return Elevated( "Remove", state );
+		Catalog.RemoveVst( state.Product );
+		return state.Product.Name + " is removed.";
+	}
+
+	/// <summary>
+	/// Machine-wide copies are changed by a copy of the center started with "runas"; Main does the
+	/// one action it is given and exits.
+	/// </summary>
+	string Elevated( string action, ProductState state )
+	{
+		using ( Process copy = Catalog.Launch( typeof( SoftwareCenter ).Assembly.Location, "\"" + root + "\" " + action + " \"" + state.Product.Name + "\"", "runas" ) )
+		{
+			copy.WaitForExit();
+			if ( copy.ExitCode != 0 )
+				throw new IOException( action + " of " + state.Product.Name + " did not finish." );
+		}
+		return state.Product.Name + ( action == "Remove" ? " is removed" : " is installed" ) + " for all users.";
+	}
+
+	string UpdateAll()
+	{
+		var individual = new List<string>();
+		foreach ( ProductState state in Catalog.Scan( root, true ).Where( item => item.Newer && ! item.Product.Daw && ! item.Product.SoundLibrary ) )
+			try
+			{
+				using ( Process installer = Catalog.InstallVstUpdate( state ) )
+					if ( installer != null )
+						installer.WaitForExit();
+			}
+			catch ( IOException ) { individual.Add( state.Product.Name ); }
+		return individual.Count == 0 ? "Every VST is up to date." : "These need an individual update: " + string.Join( ", ", individual ) + ".";
 	}
 }
 static class Program
@@ -248,7 +373,20 @@ static class Program
 	[STAThread]
 	static void Main( string[] args )
 	{
+		string root = args.Length > 0 ? args[0] : Catalog.DefaultRoot;
+		if ( args.Length == 3 )
+		{
+			// Started by Elevated with the root, an action and a product: no window.
+			ProductState state = Array.Find( Catalog.Scan( root ), item => item.Product.Name == args[2] );
+			if ( args[1] == "Remove" )
+				Catalog.RemoveVst( state.Product );
+			else
+				using ( Process installer = Catalog.Install( state ) )
+					if ( installer != null )
+						installer.WaitForExit();
+			return;
+		}
 		Application.EnableVisualStyles();
-		Application.Run( new SoftwareCenter( args.Length > 0 ? args[0] : Catalog.DefaultRoot ) );
+		Application.Run( new SoftwareCenter( root ) );
 	}
 }

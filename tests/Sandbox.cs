@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -69,5 +73,49 @@ static class Sandbox
         File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
         Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
         return path;
+    }
+}
+
+/// <summary>Drives windows as a user does: pumps their messages, finds their controls.</summary>
+static class Ui
+{
+    /// <summary>
+    /// Runs a message loop, as Application.Run does for the program, until done holds, for at most
+    /// a minute. (DoEvents would not return while the gallery animates.)
+    /// </summary>
+    public static void Until(Func<bool> done)
+    {
+        var context = new ApplicationContext();
+        Stopwatch clock = Stopwatch.StartNew();
+        using (var timer = new System.Windows.Forms.Timer { Interval = 20 })
+        {
+            timer.Tick += delegate { if (done() || clock.Elapsed.TotalSeconds > 60) context.ExitThread(); };
+            timer.Start();
+            Application.Run(context);
+        }
+        Assert.True(done(), "Timed out waiting for the window.");
+    }
+
+    public static T Field<T>(object owner, string name)
+    {
+        return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+    }
+
+    public static IEnumerable<Control> All(Control parent)
+    {
+        return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
+    }
+
+    /// <summary>The visible, enabled button with this text, or null.</summary>
+    public static Button Button(Control parent, string text)
+    {
+        return All(parent).OfType<Button>().FirstOrDefault(button => button.Text == text && button.Visible && button.Enabled);
+    }
+
+    /// <summary>The button with this text in a product's row of the main window, or null.</summary>
+    public static Button Row(Form window, string product, string text)
+    {
+        Control[] rows = window.Controls.Find(product, true);
+        return rows.Length == 0 ? null : Button(rows[0], text);
     }
 }
