@@ -5,28 +5,28 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Points the per-user folders (XDG_DATA_HOME, XDG_CONFIG_HOME) at one temporary folder before
-/// Catalog reads them, puts stubs/ on PATH, empties the folder for each test, and makes packages
-/// and installed copies.
+/// Empties the temporary folder that holds the per-user folders for each test, puts stubs/ on
+/// PATH, and makes packages and installed copies.
 /// </summary>
 static class Sandbox
 {
-    public static readonly string Home = Path.Combine(Path.GetTempPath(), "implosive-tests-" + Guid.NewGuid().ToString("N"));
+    /// <summary>tests.runsettings sets XDG_DATA_HOME and XDG_CONFIG_HOME inside this folder.</summary>
+    public const string Home = "/tmp/implosive-tests";
 
     static Sandbox()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") != Home + "/data") throw new InvalidOperationException("Run the tests with tests.runsettings.");
         Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs")) + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
-    /// <summary>Call from a test class constructor, before its test touches Catalog.</summary>
+    /// <summary>Empties Home and returns a new package root inside it.</summary>
     public static string Root()
     {
         if (Directory.Exists(Home)) Directory.Delete(Home, true);
@@ -89,11 +89,49 @@ static class Ui
         Stopwatch clock = Stopwatch.StartNew();
         using (var timer = new System.Windows.Forms.Timer { Interval = 20 })
         {
-            timer.Tick += delegate { if (done() || clock.Elapsed.TotalSeconds > 60) context.ExitThread(); };
+            timer.Tick += delegate
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().Where(form => form.Visible).ToList())
+                {
+                    int index = answers.FindIndex(answer => answer.Key == form.Text);
+                    if (index < 0) continue;
+                    Action<Form> fill = answers[index].Value;
+                    answers.RemoveAt(index);
+                    fill(form);
+                }
+                if (done() || clock.Elapsed.TotalSeconds > 60) context.ExitThread();
+            };
             timer.Start();
             Application.Run(context);
         }
         Assert.True(done(), "Timed out waiting for the window.");
+    }
+
+    static readonly List<KeyValuePair<string, Action<Form>>> answers = new List<KeyValuePair<string, Action<Form>>>();
+
+    /// <summary>While Until runs, the next window with this title that opens is handed to fill.</summary>
+    public static void Answer(string title, Action<Form> fill)
+    {
+        answers.Add(new KeyValuePair<string, Action<Form>>(title, fill));
+    }
+
+    /// <summary>Types each value into the field of that accessible name, then presses OK.</summary>
+    public static void Fill(Form form, params string[] fields)
+    {
+        for (int i = 0; i < fields.Length; i += 2)
+        {
+            Control field = All(form).Single(control => control.AccessibleName == fields[i]);
+            if (field is ComboBox) ((ComboBox)field).SelectedItem = fields[i + 1]; else field.Text = fields[i + 1];
+        }
+        (form.AcceptButton as Button ?? Button(form, "OK")).PerformClick();
+    }
+
+    /// <summary>Shows a window whose awaits continue on its own message loop, as under Application.Run.</summary>
+    public static T Show<T>(T form) where T : Form
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        form.Show();
+        return form;
     }
 
     public static T Field<T>(object owner, string name)

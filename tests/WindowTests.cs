@@ -12,13 +12,17 @@ public class WindowTests : IDisposable
 
     SoftwareCenter Open()
     {
-        window = new SoftwareCenter(root);
-        window.Show();
+        window = Ui.Show(new SoftwareCenter(root));
         Ui.Until(() => window.Visible);
         return window;
     }
 
-    public void Dispose() { if (window != null) window.Dispose(); }
+    public void Dispose()
+    {
+        if (window == null) return;
+        Ui.Until(() => Ui.Button(window, "Refresh") != null);
+        window.Dispose();
+    }
 
     [Fact]
     public void TheWindowListsEveryProductWithTheActionScanGives()
@@ -93,6 +97,7 @@ public class WindowTests : IDisposable
         Sandbox.Script(Path.Combine(Catalog.DawDirectory, "ImplosiveDAW.exe"), "touch \"" + opened + "\"");
         Open();
         Ui.Row(window, "Implosive DAW", "Open").PerformClick();
+        Ui.Until(() => Ui.Field<Label>(window, "status").Text == "Implosive DAW is open.");
         Ui.Until(() => File.Exists(opened));
     }
 
