@@ -54,8 +54,7 @@ public class CatalogTests
         string user = Sandbox.Bundle(Catalog.UserVst, "Implosive Strike", "1.0");
         string elsewhere = Sandbox.Bundle(Path.Combine(Sandbox.Home, "elsewhere"), "Implosive Strike", "1.0");
         Directory.CreateDirectory(Catalog.PluginRoots[3]);
-        Sandbox.Script(Path.Combine(Sandbox.Home, "link"), "ln -s \"" + elsewhere + "\" \"" + Path.Combine(Catalog.PluginRoots[3], "Implosive Strike.vst3") + "\"");
-        System.Diagnostics.Process.Start(Path.Combine(Sandbox.Home, "link")).WaitForExit();
+        System.Diagnostics.Process.Start("ln", "-s \"" + elsewhere + "\" \"" + Path.Combine(Catalog.PluginRoots[3], "Implosive Strike.vst3") + "\"").WaitForExit();
         Sandbox.Vst(Path.Combine(root, "Implosive Strike 2.0.zip"), "2.0", "Implosive Strike");
 
         // The user copy is swapped in first, then the linked copy is refused and the user copy rolled back.
