@@ -2,9 +2,9 @@
  * Paints a decorative animated panel: a dark gradient, two guide ellipses, up to sixteen embedded
  * rack thumbnails orbiting a slowly drifting centre, plugin previews bouncing across the panel,
  * and a framed spotlight card in the middle that steps through the previews. The constructor
- * builds every sprite once at reduced opacity. The timer only requests repaints, and each paint
- * derives all positions from the stopwatch, so stopping the clock freezes the scene exactly where
- * it is. Spotlight cards are cached per index and rebuilt whenever the control's size changes the
+ * builds every sprite once at reduced opacity. The timer only requests repaints, once a full
+ * interval has passed since the last frame was painted, and each paint derives all positions from
+ * the stopwatch, so stopping the clock freezes the scene exactly where it is. Spotlight cards are cached per index and rebuilt whenever the control's size changes the
  * card size.
  */
 using System;
@@ -45,6 +45,12 @@ internal sealed class CatalogMotion : Control {
     /// </summary>
     private readonly Timer timer = new Timer { Interval = 8 };
     private readonly Stopwatch clock = new Stopwatch();
+    /// <summary>
+    /// The clock's seconds when the last frame finished painting. A tick within one interval of it
+    /// asks for no frame, so where a paint is slower than the timer (libgdiplus under Mono) the
+    /// message loop still gets a pass that serves other controls' and windows' paints.
+    /// </summary>
+    private double painted;
     private readonly ImageAttributes fadeAttributes = new ImageAttributes();
     /// <summary>
     /// Reused scratch frame for cross-fades, always the same size as the cached cards.
@@ -101,7 +107,9 @@ internal sealed class CatalogMotion : Control {
                 modules.Add(CreateSprite(source, 0.44f));
         }
         // The timer starts disabled; nothing moves until Animate(true) is called.
-        timer.Tick += delegate(object sender, EventArgs arguments) { Invalidate(); };
+        timer.Tick += delegate(object sender, EventArgs arguments) {
+            if (clock.Elapsed.TotalSeconds - painted >= timer.Interval / 1000d) Invalidate();
+        };
     }
 
     public void Animate(bool enabled) {
@@ -210,6 +218,7 @@ internal sealed class CatalogMotion : Control {
 
         // Drawn last so the card covers both the rings and the floaters.
         DrawSpotlight(g, orbitX, orbitY, compact * 0.34f, seconds);
+        painted = clock.Elapsed.TotalSeconds;
     }
 
     private int SpotlightIndex(double elapsed) {
