@@ -360,9 +360,12 @@ sealed class SoftwareCenter : Form
 		foreach ( ProductState state in Catalog.Scan( root, true ).Where( item => item.Newer && ! item.Product.Daw && ! item.Product.SoundLibrary ) )
 			try
 			{
-				using ( Process installer = Catalog.InstallVstUpdate( state ) )
-					if ( installer != null )
-						installer.WaitForExit();
+				if ( state.InstalledPaths.Any( Catalog.IsShared ) )
+					Elevated( "Update", state );
+				else
+					using ( Process installer = Catalog.InstallVstUpdate( state ) )
+						if ( installer != null )
+							installer.WaitForExit();
 			}
 			catch ( IOException ) { individual.Add( state.Product.Name ); }
 		return individual.Count == 0 ? "Every VST is up to date." : "These need an individual update: " + string.Join( ", ", individual ) + ".";
@@ -376,12 +379,13 @@ static class Program
 		string root = args.Length > 0 ? args[0] : Catalog.DefaultRoot;
 		if ( args.Length == 3 )
 		{
-			// Started by Elevated with the root, an action and a product: no window.
-			ProductState state = Array.Find( Catalog.Scan( root ), item => item.Product.Name == args[2] );
+			// Started by Elevated with the root, an action and a product: no window. "Update" is
+			// Update all VSTs' unattended path, on the same rescan that prefers archives.
+			ProductState state = Array.Find( Catalog.Scan( root, args[1] == "Update" ), item => item.Product.Name == args[2] );
 			if ( args[1] == "Remove" )
 				Catalog.RemoveVst( state.Product );
 			else
-				using ( Process installer = Catalog.Install( state ) )
+				using ( Process installer = args[1] == "Update" ? Catalog.InstallVstUpdate( state ) : Catalog.Install( state ) )
 					if ( installer != null )
 						installer.WaitForExit();
 			return;
