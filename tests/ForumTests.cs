@@ -43,7 +43,13 @@ public class ForumTests : IDisposable
         server.Dispose();
     }
 
-    string Code(string email) { lock (output) return output.Last(line => line.StartsWith("Sign-in code for " + email + ": ")).Split(' ').Last(); }
+    /// <summary>The stand-in prints the code before it answers, but its output reaches the test on another thread, maybe later.</summary>
+    string Code(string email)
+    {
+        Func<string, bool> code = line => line.StartsWith("Sign-in code for " + email + ": ");
+        System.Threading.SpinWait.SpinUntil(() => { lock (output) return output.Any(code); }, 10000);
+        lock (output) return output.Last(code).Split(' ').Last();
+    }
     string Status { get { return Ui.Field<Label>(window, "status").Text; } }
     ListBox Posts { get { return Ui.Field<ListBox>(window, "posts"); } }
 

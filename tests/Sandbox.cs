@@ -102,6 +102,10 @@ static class Ui
                 if (done() || clock.Elapsed.TotalSeconds > 60) context.ExitThread();
             };
             timer.Start();
+            // Application.Run gives back, when it returns, the context it found (the test
+            // framework's), so each loop sets the windows' own again: their awaits then continue
+            // on this thread, as in the program's one loop, and not on the thread pool.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             Application.Run(context);
         }
         Assert.True(done(), "Timed out waiting for the window.");
