@@ -4,8 +4,8 @@
  * and a framed spotlight card in the middle that steps through the previews. The constructor
  * builds every sprite once at reduced opacity. The timer only requests repaints, once a full
  * interval has passed since the last frame was painted, and each paint derives all positions from
- * the stopwatch, so stopping the clock freezes the scene exactly where it is. Spotlight cards are cached per index and rebuilt whenever the control's size changes the
- * card size.
+ * the stopwatch, so stopping the clock freezes the scene exactly where it is. Spotlight cards are
+ * cached per index and rebuilt whenever the control's size changes the card size.
  */
 using System;
 using System.Collections.Generic;
