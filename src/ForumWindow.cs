@@ -108,9 +108,9 @@ internal sealed class ForumWindow : Form
         signIn.Click += async delegate { await Run(Login); };
         signOut.Click += async delegate { await Run(Logout); };
         post.Click += async delegate { await Run(Submit); };
-        // The flag flips before the reload. If the reload fails, the flag stays flipped and Sync
-        // relabels the button to match.
-        inbox.Click += async delegate { await Run(async () => { inboxOnly = !inboxOnly; await LoadPosts(null); }); };
+        // The flag flips before the reload. If the reload fails, the flag flips back to match the
+        // list still shown, unless an ended session has already reset it.
+        inbox.Click += async delegate { await Run(async () => { inboxOnly = !inboxOnly; try { await LoadPosts(null); } catch { if (token != null) inboxOnly = !inboxOnly; throw; } }); };
         moderate.Click += async delegate { await Run(Moderate); };
         // The first load waits until the window is shown. Calling Sync now disables sign-in and
         // posting before any configuration exists.
