@@ -444,6 +444,8 @@ internal static class Catalog
    }
    throw;
   }
+  // Once every target holds its new copy, the old copies moved aside are deleted.
+  foreach (Swap swap in completed) if (swap.Backup != null) { if (Directory.Exists(swap.Backup)) Directory.Delete(swap.Backup, true); else File.Delete(swap.Backup); }
  }
  /// <summary>
  /// Extracts one bundle beside its target and swaps it in; swap is updated as steps complete so the
