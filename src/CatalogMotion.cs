@@ -196,9 +196,9 @@ internal sealed class CatalogMotion : Control {
                 // apart while counter-rotating. Adding i gives each module its own phase of
                 // jitter.
                 double angle = local * Math.PI * 2d / (outer ? 10d : 6d) + seconds * (outer ? 0.22d : -0.27d);
-                float module_x = (float)((outer ? 0.39d : 0.26d) * Math.Cos(angle) + 0.009d * Math.Sin(3d * seconds + i)) * compact;
-                float module_y = (float)((outer ? 0.38d : 0.25d) * Math.Sin(angle) + 0.012d * Math.Cos(2.4d * seconds + i)) * compact;
-                RectangleF rectangle = Fit(modules[i], orbitX + module_x, orbitY + module_y, compact * (outer ? 0.18f : 0.16f), compact * 0.106f);
+                float moduleX = (float)((outer ? 0.39d : 0.26d) * Math.Cos(angle) + 0.009d * Math.Sin(3d * seconds + i)) * compact;
+                float moduleY = (float)((outer ? 0.38d : 0.25d) * Math.Sin(angle) + 0.012d * Math.Cos(2.4d * seconds + i)) * compact;
+                RectangleF rectangle = Fit(modules[i], orbitX + moduleX, orbitY + moduleY, compact * (outer ? 0.18f : 0.16f), compact * 0.106f);
                 g.DrawImage(modules[i], rectangle);
                 g.DrawRectangle(moduleOutline, rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height);
             }
