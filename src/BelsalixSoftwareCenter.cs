@@ -15,7 +15,7 @@ using System.Windows.Forms;
 
 sealed class Product
 {
-    public readonly string Name;
+	public readonly string Name;
 	public readonly string Description;
 	public readonly bool Bundled;
 
@@ -41,14 +41,14 @@ sealed class Product
 }
 sealed class Release
 {
-    public string File;
+	public string File;
 	public Version Version;
 	public bool LibraryArchive;
 	public string EmbeddedResource;
 }
 sealed class ProductState
 {
-    public Product Product;
+	public Product Product;
 	public string[] InstalledPaths;
 	public Version InstalledVersion;
 	public Release Release;
