@@ -271,12 +271,11 @@ sealed class SoftwareCenter : Form
 			var versions = Style.Label( "Installed " + ( state.InstalledVersion == null ? ( state.Installed ? "?" : "-" ) : state.InstalledVersion.ToString() ) + "   Available " + ( state.Release == null || state.Release.Version == null ? "-" : state.Release.Version.ToString() ), 9, Style.Sub, false );
 			versions.SetBounds( 620, 8, 290, 20 );
 			row.Controls.AddRange( new Control[] { name, description, versions } );
-			ProductState target = state;
 			if ( state.Action != null )
 			{
 				Button action = Style.Button( state.Action, true );
 				action.SetBounds( 620, 36, 100, 30 );
-				action.Click += async delegate { await Run( () => Act( target ) ); };
+				action.Click += async delegate { await Run( () => Act( state ) ); };
 				row.Controls.Add( action );
 			}
 			if ( state.Installed && ! state.Product.Daw )
@@ -285,8 +284,8 @@ sealed class SoftwareCenter : Form
 				remove.SetBounds( 730, 36, 100, 30 );
 				remove.Click += async delegate
 				{
-					if ( MessageBox.Show( this, "Remove " + target.Product.Name + "?", Text, MessageBoxButtons.OKCancel ) == DialogResult.OK )
-						await Run( () => Remove( target ) );
+					if ( MessageBox.Show( this, "Remove " + state.Product.Name + "?", Text, MessageBoxButtons.OKCancel ) == DialogResult.OK )
+						await Run( () => Remove( state ) );
 				};
 				row.Controls.Add( remove );
 			}
